@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Globalization;
+using System.IO;
 using System.Xml.Serialization;
 using System.Diagnostics;
 using dotnetCHARTING.WinForms;
@@ -73,14 +74,80 @@ namespace ChartsDN
 		private String[] unitStrings = {"???", "Bytes", "K", "MB", "GB", "", "%", "ms", ""};
 
 		/// <summary>
-		/// Writes a busy pie into every requested file so viewers see a placeholder until the real
-		/// chart replaces it; any failure is swallowed.
+		/// Renders the chart that chartInfoXml describes from the rows of dataSetXml into every file
+		/// it lists, each replacing its placeholder; false when either XML can't be read or the chart
+		/// can't be made.
 		/// </summary>
-		private void CreatePlaceHolderCharts(ChartInfo ci)
+		public bool CreateCharts(string chartInfoXml, string dataSetXml)
 		{
+			ChartInfo ci;
+			PADataSet dataSet;
 			try
 			{
+				ci = (ChartInfo)new XmlSerializer(typeof(ChartInfo)).Deserialize(new StringReader(chartInfoXml));
+				dataSet = (PADataSet)new XmlSerializer(typeof(PADataSet)).Deserialize(new StringReader(dataSetXml));
+			}
+			catch (Exception)
+			{
+				return false;
+			}
 
+			CreatePlaceHolderCharts(ci);
+
+			try
+			{
+				Chart chart1 = NewChart(ci);
+				chart1.Title = ci.reportTitle;
+				switch ((eGraphType)ci.chartType)
+				{
+					case eGraphType.gtPIE:
+						chart1.Type = ChartType.Pies;
+						break;
+					case eGraphType.gtHORIZONTALBAR:
+						chart1.Type = ChartType.ComboHorizontal;
+						break;
+					default:
+						chart1.Type = ChartType.Combo;
+						break;
+				}
+
+				double average = 0;
+				chart1.SeriesCollection.Add(GetSeriesFromDataSet(dataSet.dataSetTitle, dataSet.Rows, ci, ref average));
+				chart1.YAxis.Label.Text = unitStrings[ci.yAxisUnit];
+				if (ci.yAxisUnit == (int)eUnits.uPercentage || ci.chartType == (int)eGraphType.gtUPTIME)
+				{
+					SetPercentChartAxis(ref chart1);
+				}
+				if (ci.chartType == (int)eGraphType.gtUPTIME)
+				{
+					chart1.Title += String.Format(" (average {0:0.##}%)", average);
+				}
+				if (ci.extraLegend != null)
+				{
+					chart1.LegendBox.Title = ci.extraLegend.title;
+					chart1.LegendBox.Entries.AddRange(ci.extraLegend.Items);
+				}
+
+				foreach (ChartFileInfo fileInfo in ci.Files)
+				{
+					chart1.FileManager.FileName = fileInfo.fileName;
+					chart1.Width = fileInfo.width;
+					chart1.Height = fileInfo.height;
+					chart1.FileManager.SaveImage(chart1.GetChartBitmap(), true);
+				}
+				return true;
+			}
+			catch (Exception)
+			{
+				return false;
+			}
+		}
+
+		/// <summary>
+		/// A chart that saves its images into ci.outputDirectory.
+		/// </summary>
+		private Chart NewChart(ChartInfo ci)
+		{
 			Chart chart1 = new Chart();
 			chart1.Application = "YOUR_DOTNETCHARTING_APPLICATION_KEY";
 
@@ -89,6 +156,19 @@ namespace ChartsDN
 			// A zero cleanup period keeps the library from deleting images in the output folder.
 			chart1.FileManager.CleanupPeriod = TimeSpan.Zero;			
 			chart1.TempDirectory = ci.outputDirectory;
+			return chart1;
+		}
+
+		/// <summary>
+		/// Writes a busy pie into every requested file so viewers see a placeholder until the real
+		/// chart replaces it; any failure is swallowed.
+		/// </summary>
+		private void CreatePlaceHolderCharts(ChartInfo ci)
+		{
+			try
+			{
+
+			Chart chart1 = NewChart(ci);
 
 			chart1.TitleBox.Position = TitleBoxPosition.FullBottom;
 			chart1.Type = ChartType.Pies;
