@@ -12,7 +12,7 @@ namespace Tests
 		{
 			Arguments args = new Arguments(new string[] {
 				"-a", "1", "--b=2", "/c:3", "stray", "/T:c:\\x", "/d", "/e", "'quoted'", "/f:\"q2\"",
-				"/a:again", "/g", "c:\\dir" });
+				"/a:again", "/g", "c:\\dir", "/h", "\\\\srv\\share" });
 			Assert.Equal("1", args["a"]);
 			Assert.Equal("2", args["B"]);
 			Assert.Equal("3", args["c"]);
@@ -20,9 +20,10 @@ namespace Tests
 			Assert.Equal("true", args["d"]);
 			Assert.Equal("quoted", args["e"]);
 			Assert.Equal("q2", args["f"]);
-			Assert.Equal("true", args["g"]);
+			Assert.Equal("c:\\dir", args["g"]);
+			Assert.Equal("\\\\srv\\share", args["h"]);
 			Assert.Null(args["stray"]);
-			Assert.Equal(8, args.NumArgs);
+			Assert.Equal(9, args.NumArgs);
 		}
 
 		[Fact]

@@ -52,11 +52,11 @@ namespace Tests
 		}
 
 		[Fact]
-		public void ValidateServerCertificatePassesOnlyNameAndChainErrors()
+		public void ValidateServerCertificatePassesOnlyACertificateWithoutErrors()
 		{
 			Assert.True(Request.ValidateServerCertificate(null, null, null, SslPolicyErrors.None));
-			Assert.True(Request.ValidateServerCertificate(null, null, null,
-				SslPolicyErrors.RemoteCertificateNameMismatch | SslPolicyErrors.RemoteCertificateChainErrors));
+			Assert.False(Request.ValidateServerCertificate(null, null, null, SslPolicyErrors.RemoteCertificateNameMismatch));
+			Assert.False(Request.ValidateServerCertificate(null, null, null, SslPolicyErrors.RemoteCertificateChainErrors));
 			Assert.False(Request.ValidateServerCertificate(null, null, null,
 				SslPolicyErrors.RemoteCertificateNotAvailable | SslPolicyErrors.RemoteCertificateNameMismatch));
 		}

@@ -133,7 +133,8 @@ namespace ChartsDN
 					chart1.FileManager.FileName = fileInfo.fileName;
 					chart1.Width = fileInfo.width;
 					chart1.Height = fileInfo.height;
-					chart1.FileManager.SaveImage(chart1.GetChartBitmap(), true);
+					using (Bitmap bitmap = chart1.GetChartBitmap())
+						chart1.FileManager.SaveImage(bitmap, true);
 				}
 				return true;
 			}
@@ -228,7 +229,8 @@ namespace ChartsDN
 				{
 					chart1.Height = 400;
 				}
-				chart1.FileManager.SaveImage(chart1.GetChartBitmap(), true);
+				using (Bitmap bitmap = chart1.GetChartBitmap())
+					chart1.FileManager.SaveImage(bitmap, true);
 			}
 		}
 		catch (Exception)
@@ -284,7 +286,7 @@ namespace ChartsDN
 					series.Type = SeriesType.Pie;
 					break;
 				case eGraphType.gtHORIZONTALBAR:
-					series.Type = SeriesType.Line;
+					series.Type = SeriesType.Bar;
 					break;
 				case eGraphType.gtLINE:
 				default:

@@ -56,7 +56,7 @@ namespace ReqRespDNClient
                 bFirstException = false;
                 try
                 {
-                    RecordErrMsg("CurrentDomain_UnhandledException", e.ToString());
+                    RecordErrMsg("CurrentDomain_UnhandledException", e.ExceptionObject.ToString());
                 }
                 catch (Exception exc)
                 {
@@ -173,9 +173,7 @@ namespace ReqRespDNClient
 
         public static bool ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
-            SslPolicyErrors bogusProblems;
-            bogusProblems = sslPolicyErrors & ~(SslPolicyErrors.RemoteCertificateNameMismatch | SslPolicyErrors.RemoteCertificateChainErrors);
-            if (bogusProblems == SslPolicyErrors.None)
+            if (sslPolicyErrors == SslPolicyErrors.None)
                 return true;
 
             Console.WriteLine("Certificate error: {0}", sslPolicyErrors);

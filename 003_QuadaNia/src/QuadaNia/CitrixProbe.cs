@@ -87,6 +87,8 @@ namespace QuadaNia
 						// Both timers start before CitrixConnect, so a run that never gets a
 						// connect or logon event is still ended.
 						opLogout = new System.Timers.Timer(maxSecondsToProbe*1000);
+						opLogout.AutoReset = false;
+						opLogout.SynchronizingObject = this;
 						opLogout.Elapsed +=new ElapsedEventHandler(opLogout_Elapsed);
 						opLogout.Start();
 
@@ -128,7 +130,7 @@ namespace QuadaNia
 			string[] CommandLineArgs = Environment.GetCommandLineArgs();
 
 			// The first element is the executable path; Arguments drops it as a value with no key
-			// waiting, or by the drive-letter test.
+			// waiting.
 			CommandLine.Utility.Arguments cl_Tmp	= new CommandLine.Utility.Arguments(CommandLineArgs);
 			if( cl_Tmp["ERRLOG"]	!= null )											Request.sLogFilePath = cl_Tmp["ERRLOG"];
 			if( cl_Tmp["DEXID"]		!= null )											dexID								= cl_Tmp["DEXID"];
@@ -326,15 +328,14 @@ namespace QuadaNia
 				
 				}
 
-				// Ends the process from whichever thread got here, timer threads included, with
+				// Ends the process from whichever thread got here, DropDead's timer thread included, with
 				// exit code 1 on every path, success too.
 				System.Environment.Exit(1);
 			}
 		}
 
 		/// <summary>
-		/// Runs on a thread-pool thread after maxSecondsToProbe; with AutoReset left at its default
-		/// it would fire again each interval until the process exits.
+		/// Runs once, on the form's thread, after maxSecondsToProbe.
 		/// </summary>
 		private void opLogout_Elapsed(object sender, ElapsedEventArgs e)
 		{

@@ -33,11 +33,11 @@ namespace CommandLine.Utility
 			foreach(string Txt in Args)
 			{
 				if( Txt == null || Txt.Length == 0 ) continue;
-				// Drops, before splitting, any token whose second character is ':' or '\', such as
-				// c:\dir or \\share.
-				if( Txt.Length > 1 && ( Txt[1] == ':' || Txt[1] == '\\' ) ) continue; // skip for drive letters eg -i:c:\mydir\myfile.txt
+				// A token whose second character is ':' or '\', such as c:\dir or \\share, is kept
+				// whole as a value, not split.
+				if( Txt.Length > 1 && ( Txt[1] == ':' || Txt[1] == '\\' ) ) Parts = new string[] { Txt }; // drive letters eg -i c:\mydir\myfile.txt
 				// Look for new parameters (-,/ or --) and a  possible enclosed value (=,:) 
-				Parts = Spliter.Split(Txt,3);
+				else Parts = Spliter.Split(Txt,3);
 				switch(Parts.Length)
 				{
 					// Found a value (for the last parameter  found (space separator))
