@@ -261,7 +261,7 @@ namespace ChartsDN
 		// caller gets data that it can use to adjust the chart's scale
 		// also handles special series (uptime)
 		Series GetSeriesFromDataSet(string seriesName, 
-			PARow[] dataSet2, ChartInfo ci, ref double average)
+			PARow[] rows, ChartInfo ci, ref double average)
 		{		
 			Series series = new Series();
 			series.Name = seriesName; 
@@ -299,12 +299,12 @@ namespace ChartsDN
 			series.LegendEntry.Value = "";
 
 			// loop through data to find the value column:
-			int dateTimeIndex = 0;
+			int valueIndex = 0;
 			// With no rows the value column stays 0 and the returned series is empty.
-			int numRows = dataSet2.GetLength(0);
+			int numRows = rows.GetLength(0);
 			if (numRows > 0)
 			{
-				PARow paRow = dataSet2[0];
+				PARow paRow = rows[0];
 				int numColumnInfos = ci.ColumnInfos.GetLength(0);
 				int columnInfoIndex = 0;
 				// Stops at the first numeric, displayed, non-datetime column; a match at index 0
@@ -326,21 +326,21 @@ namespace ChartsDN
 										case eColumnDisplayType.cdtDATETIME:
 											break; // not a value column
 										default:
-											dateTimeIndex = i;
+											valueIndex = i;
 											break;
 									}
 								} //else ignore
 							}
 							break; 
 					}
-					if (0 != dateTimeIndex) break;
+					if (0 != valueIndex) break;
 				}
 			}
 
-			foreach (PARow row in dataSet2)
+			foreach (PARow row in rows)
 			{
 				// Text or other non-numeric fields in the value column plot as 0.
-				PAField paField = row.Fields[dateTimeIndex];
+				PAField paField = row.Fields[valueIndex];
 				Element elem = new Element();
 				double val = 0;
 				// fill out elem based on column type
@@ -358,7 +358,7 @@ namespace ChartsDN
 				}
 				// The column hint is looked up by field index, so ColumnInfos must be at least as
 				// long as the value column index.
-				if (ci.ColumnInfos[dateTimeIndex].displayHint == (int)eColumnDisplayType.cdtBYTES) 
+				if (ci.ColumnInfos[valueIndex].displayHint == (int)eColumnDisplayType.cdtBYTES) 
 				{
 					// we do the unit conversions here:
 					switch ((eUnits)ci.yAxisUnit)

@@ -80,9 +80,8 @@ namespace QuadaNia
 					if( CitrixInit() == true )
 					{
 						if( maxSecondsToProbe == 0 ) maxSecondsToProbe = 180;	// wait max 180 sec watching for ICAClient_OnLogon before giving up.
-						// Holds seconds despite its name: with 30 probe seconds opLogout fires at
-						// 30 s and DropDead at 50 s.
-						uint DropDeadMS = maxSecondsToProbe + 20; // assume LogoffTimeoutMS is 10 sec, opLogout will bail on itself after 10 more sec.
+						// With 30 probe seconds opLogout fires at 30 s and DropDead at 50 s.
+						uint DropDeadSeconds = maxSecondsToProbe + 20; // assume LogoffTimeoutMS is 10 sec, opLogout will bail on itself after 10 more sec.
 
 						// Both timers start before CitrixConnect, so a run that never gets a
 						// connect or logon event is still ended.
@@ -92,7 +91,7 @@ namespace QuadaNia
 						opLogout.Elapsed +=new ElapsedEventHandler(opLogout_Elapsed);
 						opLogout.Start();
 
-						DropDead = new System.Timers.Timer(DropDeadMS*1000);
+						DropDead = new System.Timers.Timer(DropDeadSeconds*1000);
 						DropDead.Elapsed +=new ElapsedEventHandler(DropDead_Elapsed);
 						DropDead.Start();
 
@@ -155,11 +154,11 @@ namespace QuadaNia
 
 			Request	myRequest		= new Request();
 			string myResponse		= "";
-			uint nBytesOfResponse	= 0;
+			uint retCode			= 0;
 
 			// retrieve the actual parameters using the dexID ticket.
 			if( myRequest.SendRequest( REQUEST_RESOLVE_COTICKETARGS,
-				string.Format("<DEXID>{0}</DEXID>", dexID), ref myResponse, ref nBytesOfResponse,
+				string.Format("<DEXID>{0}</DEXID>", dexID), ref myResponse, ref retCode,
 				true, "QuadaNia-GetData" ) == false ) 
 			{
 				Request.RecordErrMsg( "QuadaNia", "can't retrieve params with dexID" );
@@ -262,13 +261,13 @@ namespace QuadaNia
 			}
 
 			string myResponse		= "";
-			uint nBytesOfResponse	= 0;
+			uint retCode			= 0;
 			Request myRequest		= new Request();
 
 			// Send log back - return ignoring response, SendRequest RecordsError itself.
 			myRequest.SendRequest( REQUEST_REPORT_COLOGON,
 				string.Format("<DEXID>{0}</DEXID><DATA>{1}</DATA>", dexID, LogEvents.LogListToString() ), 
-				ref myResponse, ref nBytesOfResponse,
+				ref myResponse, ref retCode,
 				true, "QuadaNia-PutData" );					
 		}
 		#endregion
