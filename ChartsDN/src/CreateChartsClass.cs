@@ -63,8 +63,7 @@ namespace ChartsDN
 
 		public bool RoundTripPingTest(string input, int iInput, ref string output)
 		{
-			string ret = String.Format("{0} {1}", input, iInput);
-			output = ret;
+			output = String.Format("{0} {1}", input, iInput);
 			return true;
 		}
 
@@ -347,10 +346,10 @@ namespace ChartsDN
 				switch ((eSQLDataType)paField.dataType)
 				{
 					case eSQLDataType.sdtDOUBLE:
-						val = (double)Convert.ToDouble(paField.val);	
+						val = Convert.ToDouble(paField.val);	
 						break;
 					case eSQLDataType.sdtINT64:
-						val = (double)Convert.ToInt64(paField.val);
+						val = Convert.ToInt64(paField.val);
 						break;
 					default:
 						elem.YValue = 0;
@@ -369,14 +368,14 @@ namespace ChartsDN
 						case eUnits.uK:
 							// For example 2048 bytes with uK gives 2, and with uMB 1048576 bytes
 							// gives 1.
-							val = (double)(val / (1024.0));
+							val = val / 1024.0;
 							break;
 						case eUnits.uMB:				
-							val = (double)((double)val / ((double)1024 * (double)1024));
+							val = val / (1024.0 * 1024.0);
 							break;
 						case eUnits.uGB:
 							// we loose a bit of precision here, but who cares anyway
-							val = (double)(val / ((double)1024 * (double)1024 * (double)1024));
+							val = val / (1024.0 * 1024.0 * 1024.0);
 							break;
 					} 
 				}
@@ -444,8 +443,7 @@ namespace ChartsDN
 		{
 			System.TimeZone zone1 = System.TimeZone.CurrentTimeZone;
 			DateTime baseTime =zone1.ToLocalTime(new DateTime(1970, 1, 1, 0, 0, 0));
-			// One second is 10,000,000 ticks.
-			TimeSpan convertedTime = new TimeSpan(time64t * 10000000);
+			TimeSpan convertedTime = new TimeSpan(time64t * TimeSpan.TicksPerSecond);
 			DateTime retDate = baseTime + convertedTime;
 			if (zone1.IsDaylightSavingTime(retDate))
 			{

@@ -159,9 +159,8 @@ namespace ChartsDN
 			set 
 			{
 				if (value == null) return;
-				PAField[] fields = value;
 				fieldList.Clear();
-				foreach(PAField field in fields) 
+				foreach(PAField field in value) 
 				{
 					fieldList.Add(field);
 				}

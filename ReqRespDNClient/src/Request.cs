@@ -36,8 +36,6 @@ namespace ReqRespDNClient
                 bFirstException = false;
                 try
                 {
-                    StringBuilder sbErrors = new StringBuilder();
-                    sbErrors.AppendFormat("Exception: Msg={0}, Source={1}, Stack={2}", t.Exception.Message, t.Exception.Source, t.Exception.StackTrace);
                     RecordErrMsg("ThreadExceptionHandler", t.Exception.ToString());
                 }
                 catch (Exception exc)
@@ -103,7 +101,7 @@ namespace ReqRespDNClient
                 {
                     string url = String.Format("{0}:{1}/SIMPLEREQUEST?RID={2}", sHostServer, sPort, requestID);
                     HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
-                    httpWebRequest.UserAgent = string.Format("Mozilla/4.0 (compatible; MSIE+6.0; PA_ReqRespDN)");
+                    httpWebRequest.UserAgent = "Mozilla/4.0 (compatible; MSIE+6.0; PA_ReqRespDN)";
                     httpWebRequest.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
                     httpWebRequest.KeepAlive = false;
                     httpWebRequest.Timeout = 30000;
@@ -126,7 +124,7 @@ namespace ReqRespDNClient
                     httpWebRequest.ContentLength = request.Length;
 
                     Stream requestStream = httpWebRequest.GetRequestStream();
-                    requestStream.Write(request, 0, (int)request.Length);
+                    requestStream.Write(request, 0, request.Length);
                     requestStream.Close();
                     WebResponse webResponse = httpWebRequest.GetResponse();
 

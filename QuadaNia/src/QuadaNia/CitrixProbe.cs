@@ -208,8 +208,6 @@ namespace QuadaNia
 		#region init/connect
 		private bool CitrixInit()
 		{
-			bool		bRet			= true;
-
 			axICAClient.Address	= targetComputer;
 			if (user != null && user != "") axICAClient.Username	= user;
 			if (domain != null && domain != "") axICAClient.Domain	= domain;
@@ -233,7 +231,7 @@ namespace QuadaNia
 			axICAClient.UIActive							= true;
 			axICAClient.Startup();
 
-			return bRet;
+			return true;
 		}
 
 		private bool CitrixConnect()
